@@ -1,7 +1,6 @@
 using HarmonyLib;
 using Jotunn;
 using Jotunn.Managers;
-using Jotunn.Utils;
 using PortalTweaks.Configuration;
 using PortalTweaks.Data;
 using PortalTweaks.Energy;

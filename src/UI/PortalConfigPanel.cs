@@ -696,7 +696,7 @@ namespace PortalTweaks.UI
                     }
                     else
                     {
-                        if (ModConfig.LowEnergyAction.Value == LowEnergyBehavior.ExtendSickness)
+                        if (ModConfig.LowEnergyAction.Value == PortalLowEnergyAction.ExtendSickness)
                         {
                             float overdraftSickness = EnergyManager.CalculateOverdraftExtraSickness(cost - current);
                             // When cost exceeds capacity, recharging can never cover it, so a

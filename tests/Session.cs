@@ -1,0 +1,56 @@
+using System;
+using System.IO;
+using PortalTweaks.Example;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PortalTweaks.Tests
+{
+    /// <summary>
+    /// One example host in a fresh working folder (so a fresh config file), with the console
+    /// captured. Disposing it unloads the plug-in, so its patches come off before the next test.
+    /// </summary>
+    public sealed class Session : IDisposable
+    {
+        private readonly TextWriter _console = Console.Out;
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "portaltweaks-" + Guid.NewGuid().ToString("N"));
+        private readonly string _previousFolder = Directory.GetCurrentDirectory();
+        private readonly StringWriter _output = new StringWriter();
+
+        public Session(string configText = null, bool withJotunn = true)
+        {
+            Directory.CreateDirectory(Path.Combine(_folder, "BepInEx", "config"));
+            Directory.SetCurrentDirectory(_folder);
+            if (configText != null)
+            {
+                File.WriteAllText(ConfigPath, configText);
+            }
+            Console.SetOut(_output);
+            Host = new Host(withJotunn);
+        }
+
+        public Host Host { get; }
+        public string Output => _output.ToString();
+        public string ConfigPath => Path.Combine(_folder, "BepInEx", "config", "com.user.xpandedportal.cfg");
+
+        /// <summary>Runs the commands and returns what they printed.</summary>
+        public string Run(params string[] commands)
+        {
+            int start = _output.GetStringBuilder().Length;
+            foreach (string command in commands)
+            {
+                Host.Execute(command);
+            }
+            return _output.ToString().Substring(start);
+        }
+
+        public void Dispose()
+        {
+            Host.Dispose();
+            Console.SetOut(_console);
+            Directory.SetCurrentDirectory(_previousFolder);
+            Directory.Delete(_folder, true);
+        }
+    }
+}
