@@ -119,11 +119,7 @@ namespace PortalTweaks.Example
             EngineLoop.RunFrame(FrameTime);
             foreach (Player player in _players.Values)
             {
-                if (player.IsTeleporting())
-                {
-                    _travelling.Add(player);
-                }
-                else if (_travelling.Remove(player))
+                if (!player.IsTeleporting() && _travelling.Remove(player))
                 {
                     Console.Write($"{player.GetPlayerName()} arrived: ");
                     PrintPosition(player);
@@ -281,7 +277,12 @@ namespace PortalTweaks.Example
         {
             bool wasTeleporting = LocalPlayer.IsTeleporting();
             portal.Teleport(LocalPlayer);
-            Console.WriteLine(!wasTeleporting && LocalPlayer.IsTeleporting() ? "The trip started." : "No trip.");
+            bool started = !wasTeleporting && LocalPlayer.IsTeleporting();
+            if (started)
+            {
+                _travelling.Add(LocalPlayer);
+            }
+            Console.WriteLine(started ? "The trip started." : "No trip.");
         }
 
         private void PrintPosition(Player player)
