@@ -28,14 +28,11 @@ namespace PortalTweaks.Example
         private readonly List<string> _loadedGuids = new List<string>();
         private readonly GameObject _loader;
 
-        public Host(bool withJotunn = true)
+        public Host()
         {
             // Jotunn loads first and makes its front canvas.
-            if (withJotunn)
-            {
-                AddPluginInfo(Jotunn.Main.ModGuid, new PluginInfo { Metadata = new BepInPlugin(Jotunn.Main.ModGuid, "Jotunn", "2.0.0") });
-                GUIManager.CustomGUIFront = new GameObject("CustomGUIFront");
-            }
+            AddPluginInfo(Jotunn.Main.ModGuid, new PluginInfo { Metadata = new BepInPlugin(Jotunn.Main.ModGuid, "Jotunn", "2.0.0") });
+            GUIManager.CustomGUIFront = new GameObject("CustomGUIFront");
 
             // The chainloader: every plug-in class in the plug-in's assembly becomes a component.
             _loader = new GameObject("BepInEx_Manager");

@@ -13,12 +13,15 @@ namespace PortalTweaks.Tests
     /// </summary>
     public sealed class Session : IDisposable
     {
+        /// <summary>Places wood portals A and B 300m apart and links A to B through the panel.</summary>
+        public static readonly string[] LinkAB = { "place A wood 0 0", "place B wood 300 0", "interact A", "choose 1", "save" };
+
         private readonly TextWriter _console = Console.Out;
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "portaltweaks-" + Guid.NewGuid().ToString("N"));
         private readonly string _previousFolder = Directory.GetCurrentDirectory();
         private readonly StringWriter _output = new StringWriter();
 
-        public Session(string configText = null, bool withJotunn = true)
+        public Session(string configText = null)
         {
             Directory.CreateDirectory(Path.Combine(_folder, "BepInEx", "config"));
             Directory.SetCurrentDirectory(_folder);
@@ -27,7 +30,7 @@ namespace PortalTweaks.Tests
                 File.WriteAllText(ConfigPath, configText);
             }
             Console.SetOut(_output);
-            Host = new Host(withJotunn);
+            Host = new Host();
         }
 
         public Host Host { get; }

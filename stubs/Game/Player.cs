@@ -22,8 +22,6 @@ public class Piece : MonoBehaviour
     private bool m_invalidPlacementHighlight;
 
     public void SetInvalidPlacementHeightlight(bool enabled) => m_invalidPlacementHighlight = enabled;
-
-    public bool IsInvalidPlacementHighlighted() => m_invalidPlacementHighlight;
 }
 
 public class ItemDrop : MonoBehaviour
