@@ -47,8 +47,8 @@ namespace PortalTweaks.Example
             new GameObject("ZNet").AddComponent<ZNet>();
             new ZDOMan(1L);
             ZNetScene scene = new GameObject("ZNetScene").AddComponent<ZNetScene>();
-            scene.m_prefabs.Add(MakePortalPrefab("portal_wood", "Portal", false, new Color(1f, 0.5f, 0.1f)));
-            scene.m_prefabs.Add(MakePortalPrefab("portal_stone", "Stone portal", true, new Color(0.3f, 0.6f, 1f)));
+            scene.m_prefabs.Add(MakePortalPrefab("portal_wood", false, new Color(1f, 0.5f, 0.1f)));
+            scene.m_prefabs.Add(MakePortalPrefab("portal_stone", true, new Color(0.3f, 0.6f, 1f)));
             var gameData = new GameObject("ObjectDB (game data)");
             gameData.SetActive(false);
             ObjectDB source = gameData.AddComponent<ObjectDB>();
@@ -102,7 +102,7 @@ namespace PortalTweaks.Example
                     default: Console.WriteLine($"Error: unknown command '{words[0]}'"); return true;
                 }
             }
-            catch (Exception e) when (e is ArgumentException || e is FormatException || e is NotSupportedException || e is InvalidCastException)
+            catch (Exception e) when (e is ArgumentException || e is FormatException)
             {
                 Console.WriteLine($"Error: {e.Message}");
                 return true;
@@ -153,14 +153,12 @@ namespace PortalTweaks.Example
             _loadedGuids.Add(guid);
         }
 
-        private static GameObject MakePortalPrefab(string name, string pieceName, bool allowAllItems, Color targetFoundColor)
+        private static GameObject MakePortalPrefab(string name, bool allowAllItems, Color targetFoundColor)
         {
             var prefab = new GameObject(name);
             prefab.SetActive(false);
             prefab.AddComponent<ZNetView>();
-            Piece piece = prefab.AddComponent<Piece>();
-            piece.m_name = pieceName;
-            piece.m_icon = new Sprite { name = name + "_icon" };
+            prefab.AddComponent<Piece>().m_icon = new Sprite { name = name + "_icon" };
             TeleportWorld portal = prefab.AddComponent<TeleportWorld>();
             portal.m_allowAllItems = allowAllItems;
             portal.m_colorUnconnected = new Color(0.1f, 0.1f, 0.1f);

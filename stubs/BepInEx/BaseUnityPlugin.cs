@@ -53,7 +53,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; set; }
-        public BaseUnityPlugin Instance { get; set; }
     }
 
     /// <summary>Gives the plug-in its logger and its config file, named by its GUID.</summary>
@@ -61,7 +60,7 @@ namespace BepInEx
     {
         protected BaseUnityPlugin()
         {
-            Info = new PluginInfo { Metadata = GetType().GetCustomAttribute<BepInPlugin>(), Instance = this };
+            Info = new PluginInfo { Metadata = GetType().GetCustomAttribute<BepInPlugin>() };
             Logger = new ManualLogSource(Info.Metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, Info.Metadata.GUID + ".cfg"), true);
         }

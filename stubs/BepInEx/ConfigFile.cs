@@ -105,14 +105,10 @@ namespace BepInEx.Configuration
         public ConfigDescription Description { get; }
         public abstract object BoxedValue { get; set; }
 
-        public event EventHandler SettingChanged;
-
         public string GetSerializedValue() => TypeDescriptor.GetConverter(SettingType).ConvertToInvariantString(BoxedValue);
 
         /// <summary>Parses the text as the setting's type; throws when it can't.</summary>
         public void SetSerializedValue(string value) => BoxedValue = TypeDescriptor.GetConverter(SettingType).ConvertFromInvariantString(value);
-
-        protected void OnSettingChanged() => SettingChanged?.Invoke(this, EventArgs.Empty);
 
         internal void WriteDescription(StringBuilder text)
         {
@@ -140,7 +136,7 @@ namespace BepInEx.Configuration
             _value = Clamp(defaultValue);
         }
 
-        /// <summary>Kept within the acceptable values; a change saves the file and raises SettingChanged.</summary>
+        /// <summary>Kept within the acceptable values; a change saves the file.</summary>
         public T Value
         {
             get => _value;
@@ -150,7 +146,6 @@ namespace BepInEx.Configuration
                 if (!Equals(newValue, _value))
                 {
                     _value = newValue;
-                    OnSettingChanged();
                     ConfigFile.Save();
                 }
             }

@@ -17,7 +17,6 @@ public class MessageHud : MonoBehaviour
 
 public class Piece : MonoBehaviour
 {
-    public string m_name = "";
     public Sprite m_icon;
     private bool m_invalidPlacementHighlight;
 

@@ -17,8 +17,6 @@ namespace UnityEngine
         }
 
         public static Vector2 zero => new Vector2(0f, 0f);
-
-        public override string ToString() => $"({x:F0}, {y:F0})";
     }
 
     public struct Vector3
@@ -97,7 +95,6 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None,
         Escape
     }
 
