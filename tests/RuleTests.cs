@@ -115,6 +115,7 @@ namespace PortalTweaks.Tests
 
                 session.Run("set 6 - Energy LowEnergyAction ExtendSickness", "interact A", "choose 1", "save", "set 6 - Energy BaseCostWood 120");
                 Assert.Contains("Portal Overdraft: 45 / 60 (+30s sickness! Ready in ~30s)", session.Run("hover A"));
+                Assert.Contains("Portal Overdraft: 45 / 100 (+30s sickness! Ready in ~30s)", session.Run("interact A", "panel", "cancel"));
                 string overdraft = session.Run("teleport A", "status");
                 Assert.Contains("Teleported via overdraft! Sickness extended (+30s)", overdraft);
                 Assert.Contains("Effect Teleport Sickness: 62s left", overdraft);

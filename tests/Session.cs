@@ -37,7 +37,7 @@ namespace PortalTweaks.Tests
         public string Output => _output.ToString();
         public string ConfigPath => Path.Combine(_folder, "BepInEx", "config", "com.user.xpandedportal.cfg");
 
-        /// <summary>Runs the commands and returns what they printed.</summary>
+        /// <summary>Runs the commands and returns what they printed; no exception may be logged on the way.</summary>
         public string Run(params string[] commands)
         {
             int start = _output.GetStringBuilder().Length;
@@ -45,7 +45,9 @@ namespace PortalTweaks.Tests
             {
                 Host.Execute(command);
             }
-            return _output.ToString().Substring(start);
+            string printed = _output.ToString().Substring(start);
+            Assert.DoesNotContain("[Error  : Unity Log]", printed);
+            return printed;
         }
 
         public void Dispose()
