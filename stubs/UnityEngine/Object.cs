@@ -258,6 +258,7 @@ namespace UnityEngine
     public static class EngineLoop
     {
         private static readonly List<Component> s_live = new List<Component>();
+        private static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
 
         public static void RunFrame(float deltaTime)
         {
@@ -281,22 +282,23 @@ namespace UnityEngine
 
         internal static void SendMessage(Component component, string message)
         {
-            for (Type type = component.GetType(); type != null; type = type.BaseType)
+            var key = (component.GetType(), message);
+            if (!s_messages.TryGetValue(key, out MethodInfo method))
             {
-                MethodInfo method = type.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                if (method != null)
+                for (Type type = key.Item1; type != null && method == null; type = type.BaseType)
                 {
-                    try
-                    {
-                        method.Invoke(component, null);
-                    }
-                    catch (TargetInvocationException e)
-                    {
-                        // Like the engine, an exception in a message is logged and the frame goes on.
-                        Console.WriteLine($"[Error  : Unity Log] {e.InnerException}");
-                    }
-                    return;
+                    method = type.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                 }
+                s_messages[key] = method;
+            }
+            try
+            {
+                method?.Invoke(component, null);
+            }
+            catch (TargetInvocationException e)
+            {
+                // Like the engine, an exception in a message is logged and the frame goes on.
+                Console.WriteLine($"[Error  : Unity Log] {e.InnerException}");
             }
         }
     }
