@@ -46,7 +46,11 @@ namespace BepInEx.Configuration
             {
                 entry.Load(serialized);
             }
-            Save();
+            else
+            {
+                // Only a key the file lacks needs writing, with its default.
+                Save();
+            }
             return entry;
         }
 
