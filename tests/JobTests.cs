@@ -132,7 +132,8 @@ namespace PortalTweaks.Tests
         [Fact]
         public void IsTeleportableFollowsTierWeightAndSickness()
         {
-            using (var session = new Session("[1 - General]\nPortalLoadTime = 0\n[5 - Items]\nItemRestrictionWood = Unrestricted\n"))
+            // The stone portal's tier and weight limit stay off a wood portal's check, even when the wood tier is Unrestricted.
+            using (var session = new Session("[1 - General]\nPortalLoadTime = 0\n[5 - Items]\nItemRestrictionWood = Unrestricted\nItemRestrictionStone = Vanilla\n"))
             {
                 Player player = session.Host.LocalPlayer;
                 session.Run("item ore 10 noteleport");
@@ -142,7 +143,7 @@ namespace PortalTweaks.Tests
 
                 session.Run("set 7 - Teleport Sickness SicknessBlockTeleport false", "set 5 - Items ItemRestrictionWood Vanilla");
                 Assert.False(player.IsTeleportable(false));
-                session.Run("clear", "item rock 10", "set 4 - Weight EnableMaxWeightLimit true", "set 4 - Weight MaxWeightWood 5");
+                session.Run("clear", "item rock 10", "set 5 - Items ItemRestrictionWood Unrestricted", "set 4 - Weight EnableMaxWeightLimit true", "set 4 - Weight MaxWeightWood 5");
                 Assert.False(player.IsTeleportable(false));
                 session.Run("set 4 - Weight MaxWeightWood 10");
                 Assert.True(player.IsTeleportable(false));

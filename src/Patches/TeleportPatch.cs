@@ -631,8 +631,9 @@ namespace PortalTweaks.Patches
 
         [HarmonyPatch(typeof(Humanoid), "IsTeleportable")]
         [HarmonyPrefix]
-        private static void PrefixIsTeleportable(ref bool allowAllItems)
+        private static void PrefixIsTeleportable(ref bool allowAllItems, out bool __state)
         {
+            __state = allowAllItems;
             if (!ModConfig.ModEnabled.Value)
             {
                 return;
@@ -640,7 +641,7 @@ namespace PortalTweaks.Patches
 
             // allowAllItems is passed where the stone-portal flag is expected, so its value picks
             // which tier applies. For an Unrestricted tier, forcing it true stops the original
-            // method from rejecting any item.
+            // method from rejecting any item; the postfix gets the flag as passed in __state.
             if (ModConfig.GetRestrictionTier(allowAllItems) == ItemRestrictionTier.Unrestricted)
             {
                 allowAllItems = true;
@@ -649,7 +650,7 @@ namespace PortalTweaks.Patches
 
         [HarmonyPatch(typeof(Humanoid), "IsTeleportable")]
         [HarmonyPostfix]
-        private static void PostfixIsTeleportable(Humanoid __instance, bool allowAllItems, ref bool __result)
+        private static void PostfixIsTeleportable(Humanoid __instance, bool __state, ref bool __result)
         {
             if (!ModConfig.ModEnabled.Value)
             {
@@ -658,13 +659,13 @@ namespace PortalTweaks.Patches
 
             if (__instance is Player player)
             {
-                if (IsOverWeightLimit(player, allowAllItems, out _, out _))
+                if (IsOverWeightLimit(player, __state, out _, out _))
                 {
                     __result = false;
                     return;
                 }
 
-                if (!CanTeleportItems(player, allowAllItems, out _))
+                if (!CanTeleportItems(player, __state, out _))
                 {
                     __result = false;
                     return;
