@@ -18,9 +18,11 @@ public class MessageHud : MonoBehaviour
 public class Piece : MonoBehaviour
 {
     public Sprite m_icon;
-    private bool m_invalidPlacementHighlight;
 
-    public void SetInvalidPlacementHeightlight(bool enabled) => m_invalidPlacementHighlight = enabled;
+    /// <summary>Tints the ghost; nothing is drawn here.</summary>
+    public void SetInvalidPlacementHeightlight(bool enabled)
+    {
+    }
 }
 
 public class ItemDrop : MonoBehaviour
@@ -194,7 +196,6 @@ public class Player : Humanoid
             ZNetView.m_forceDisableInit = false;
         }
         m_placementGhost.transform.position = m_placementPoint;
-        m_placementGhost.GetComponent<Piece>()?.SetInvalidPlacementHeightlight(false);
         m_placementStatus = PlacementStatus.Valid;
     }
 

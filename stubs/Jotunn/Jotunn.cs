@@ -38,13 +38,14 @@ namespace Jotunn.Managers
         /// <summary>The front canvas, made by the host when its GUI starts.</summary>
         public static GameObject CustomGUIFront { get; set; }
 
-        public static bool InputBlocked { get; private set; }
-
         public Font AveriaSerif { get; } = new Font { name = "AveriaSerifLibre-Regular" };
         public Font AveriaSerifBold { get; } = new Font { name = "AveriaSerifLibre-Bold" };
         public Color ValheimOrange { get; } = new Color(1f, 0.631f, 0.235f);
 
-        public static void BlockInput(bool block) => InputBlocked = block;
+        /// <summary>Nothing here reads the game's input, so there is nothing to block.</summary>
+        public static void BlockInput(bool block)
+        {
+        }
 
         public GameObject CreateWoodpanel(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width, float height, bool draggable)
         {
