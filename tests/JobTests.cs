@@ -88,6 +88,9 @@ namespace PortalTweaks.Tests
         {
             using (var session = new Session("[1 - General]\nLogPortalTeleports = true\n"))
             {
+                // A portal with no destination refuses the trip in the game's own method, after
+                // the patch, and keeps its energy.
+                Assert.Contains("Portal Energy: 100 / 100", session.Run("place C wood 0 1000", "teleport C", "hover C"));
                 string trip = session.Run(Session.LinkAB.Append("teleport A").ToArray());
                 Assert.Contains("Portal [] consumed 5.0 energy (Base: 10, Dist (300m): x0.50). Remaining: 95.0/100.0", trip);
                 Assert.Contains("Player 'Player1' teleporting via portal [Tag: '']", trip);

@@ -751,9 +751,10 @@ namespace PortalTweaks.Patches
             }
 
             // Every check above costs nothing, and energy is only spent below them. A trip refused
-            // for any of those reasons therefore leaves the portal's energy untouched.
+            // for any of those reasons, or by the original method for a target that is not found,
+            // therefore leaves the portal's energy untouched.
             float overdraftSickness = 0f;
-            if (ModConfig.EnableEnergySystem.Value)
+            if (ModConfig.EnableEnergySystem.Value && __instance.TargetFound())
             {
                 float currentEnergy, maxEnergy, minFraction;
                 EnergyManager.GetCurrentEnergy(__instance, out currentEnergy, out maxEnergy, out minFraction);
