@@ -57,7 +57,7 @@ namespace PortalTweaks.Patches
 
         public static bool IsOverWeightLimit(Player player, out float currentWeight, out float maxWeight)
         {
-            return IsOverWeightLimit(player, (TeleportWorld)null, out currentWeight, out maxWeight);
+            return IsOverWeightLimit(player, null, out currentWeight, out maxWeight);
         }
 
         public static bool CanTeleportItems(Player player, TeleportWorld portal, out string rejectionReason)
@@ -299,22 +299,22 @@ namespace PortalTweaks.Patches
                 return false;
             }
 
-            string targetPassword = targetZdo.GetString("PortalTweaks_Password", string.Empty);
+            string targetPassword = targetZdo.GetString(PortalDataManager.KeyPassword, string.Empty);
             // With the target-selection UI, this portal's outbound password must satisfy the
             // target's password. Without it, both portals' own passwords must be equal. Both
             // default to empty, so two portals with no password set match.
             if (ModConfig.EnableTargetSelectionUI.Value)
             {
-                string inboundPassword = zdo.GetString("PortalTweaks_OutboundPassword", string.Empty);
-                if (!PortalDataManager.ValidatePasswordMatch(targetPassword, inboundPassword, out reason))
+                string outboundPassword = zdo.GetString(PortalDataManager.KeyOutboundPassword, string.Empty);
+                if (!PortalDataManager.ValidatePasswordMatch(targetPassword, outboundPassword, out reason))
                 {
                     return true;
                 }
             }
             else
             {
-                string inboundPassword = zdo.GetString("PortalTweaks_Password", string.Empty);
-                if (inboundPassword != targetPassword)
+                string portalPassword = zdo.GetString(PortalDataManager.KeyPassword, string.Empty);
+                if (portalPassword != targetPassword)
                 {
                     reason = "Password mismatch between paired portals";
                     return true;
@@ -756,8 +756,8 @@ namespace PortalTweaks.Patches
             float overdraftSickness = 0f;
             if (ModConfig.EnableEnergySystem.Value && __instance.TargetFound())
             {
-                float currentEnergy, maxEnergy, minFraction;
-                EnergyManager.GetCurrentEnergy(__instance, out currentEnergy, out maxEnergy, out minFraction);
+                float currentEnergy, maxEnergy, rechargeRate;
+                EnergyManager.GetCurrentEnergy(__instance, out currentEnergy, out maxEnergy, out rechargeRate);
                 float cost = EnergyManager.CalculateTeleportCost(player, __instance, out _, out string costBreakdown);
 
                 if (currentEnergy < cost)
@@ -777,7 +777,7 @@ namespace PortalTweaks.Patches
                         }
                         else
                         {
-                            float rechargeTime = EnergyManager.GetRechargeTimeRemaining(currentEnergy, cost, minFraction);
+                            float rechargeTime = EnergyManager.GetRechargeTimeRemaining(currentEnergy, cost, rechargeRate);
                             if (player != null)
                             {
                                 player.Message(MessageHud.MessageType.Center, $"Cannot teleport: Portal recharging ({currentEnergy:F0} / {cost:F0} energy, ~{rechargeTime:F0}s)");
@@ -910,7 +910,7 @@ namespace PortalTweaks.Patches
 
             if (ModConfig.EnableEnergySystem.Value && ModConfig.ShowHoverEnergyInfo.Value)
             {
-                if (EnergyManager.GetCurrentEnergy(__instance, out float current, out float max, out float minFraction))
+                if (EnergyManager.GetCurrentEnergy(__instance, out float current, out float max, out float rechargeRate))
                 {
                     float cost = EnergyManager.CalculateTeleportCost(localPlayer, __instance, out _, out _);
                     // These branches follow the teleport prefix: enough energy, over capacity
@@ -926,7 +926,7 @@ namespace PortalTweaks.Patches
                     }
                     else
                     {
-                        float timeRemaining = EnergyManager.GetRechargeTimeRemaining(current, cost, minFraction);
+                        float timeRemaining = EnergyManager.GetRechargeTimeRemaining(current, cost, rechargeRate);
                         if (ModConfig.LowEnergyAction.Value == PortalLowEnergyAction.Block)
                         {
                             __result += $"\n<color=#ff8080>Portal Recharging: {current:F0} / {max:F0} (Requires {cost:F0}, ready in ~{timeRemaining:F0}s)</color>";
