@@ -296,8 +296,8 @@ namespace PortalTweaks.StatusEffects
             if (_templateEffect == null)
             {
                 _templateEffect = ScriptableObject.CreateInstance<SE_TeleportSickness>();
-                // Must equal EffectName, because HasSickness looks the effect up by EffectHash.
-                _templateEffect.name = "SE_TeleportSickness";
+                // HasSickness looks the effect up by EffectHash, the hash of this name.
+                _templateEffect.name = SE_TeleportSickness.EffectName;
                 _templateEffect.m_name = "Teleport Sickness";
                 _templateEffect.m_icon = GetSicknessIcon();
             }
