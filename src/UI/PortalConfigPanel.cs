@@ -686,9 +686,8 @@ namespace PortalTweaks.UI
                 {
                     Player player = Player.m_localPlayer;
                     string costInfo;
-                    float costExtra;
                     // currentDistance is null when the dropdown is off or nothing is selected.
-                    float cost = EnergyManager.CalculateTeleportCost(player, _currentPortal, out costExtra, out costInfo, currentDistance);
+                    float cost = EnergyManager.CalculateTeleportCost(player, _currentPortal, out _, out costInfo, currentDistance);
 
                     if (current >= cost)
                     {
